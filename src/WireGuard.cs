@@ -48,6 +48,19 @@ public static class WireGuard
         }
     }
 
+    /// <summary>
+    /// The release listing, which the installers' links are relative to. Overridable through the
+    /// environment like InstallDir, as a URL ending in a slash; otherwise WireGuard's own listing.
+    /// </summary>
+    static string ReleasesUrl
+    {
+        get
+        {
+            var overrideUrl = Environment.GetEnvironmentVariable("DORVOLOR_WG_RELEASES");
+            return string.IsNullOrEmpty(overrideUrl) ? "https://download.wireguard.com/windows-client/" : overrideUrl;
+        }
+    }
+
     public static string WireGuardExe => Path.Combine(InstallDir, "wireguard.exe");
     public static string WgExe => Path.Combine(InstallDir, "wg.exe");
     public static string ConfPath => Path.Combine(DataDir, TunnelName + ".conf");
@@ -124,8 +137,7 @@ public static class WireGuard
                 // tracks WireGuard's security releases automatically.
                 var arch = System.Runtime.InteropServices.RuntimeInformation.OSArchitecture
                            == System.Runtime.InteropServices.Architecture.Arm64 ? "arm64" : "amd64";
-                var listing = await http.GetStringAsync(
-                    "https://download.wireguard.com/windows-client/", ct).ConfigureAwait(false);
+                var listing = await http.GetStringAsync(ReleasesUrl, ct).ConfigureAwait(false);
                 // For example, a link to wireguard-amd64-0.5.3.msi yields group 1 "0.5.3" on an
                 // x64 machine.
                 var matches = Regex.Matches(listing, @"wireguard-" + arch + @"-(\d+(?:\.\d+)+)\.msi");
@@ -140,7 +152,7 @@ public static class WireGuard
                 // meaning no matching link was found.
                 if (latest.File is null)
                     throw new InvalidOperationException("Could not find a WireGuard installer to download.");
-                url = "https://download.wireguard.com/windows-client/" + latest.File;
+                url = ReleasesUrl + latest.File;
             }
 
             Directory.CreateDirectory(DataDir);
