@@ -53,8 +53,8 @@ public sealed class ServerItem : INotifyPropertyChanged
     public string Badge => string.IsNullOrWhiteSpace(Country) ? "??" : Country.ToUpperInvariant();
 
     public event PropertyChangedEventHandler? PropertyChanged;
-    private void OnChanged([System.Runtime.CompilerServices.CallerMemberName] string? n = null)
-        => PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(n));
+    private void OnChanged([System.Runtime.CompilerServices.CallerMemberName] string? propertyName = null)
+        => PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
 }
 
 /// <summary>Persisted settings; secrets are DPAPI-encrypted on disk.</summary>
@@ -71,7 +71,7 @@ public sealed class Settings
     public bool AutoReconnect { get; set; } = true;
     public bool CloseToTray { get; set; } = true;
 
-    private static string PathFile => System.IO.Path.Combine(
+    private static string PathFile => Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "DorvoLor", "settings.json");
 
     public static Settings Load()
@@ -88,7 +88,7 @@ public sealed class Settings
     {
         try
         {
-            Directory.CreateDirectory(System.IO.Path.GetDirectoryName(PathFile)!);
+            Directory.CreateDirectory(Path.GetDirectoryName(PathFile)!);
             // The text is written to a side file, which is then moved over the target. A write
             // that fails therefore leaves the previous settings file untouched.
             var tmp = PathFile + ".tmp";
