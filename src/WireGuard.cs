@@ -120,7 +120,7 @@ public static class WireGuard
         string? msiUrlOverride, IProgress<string> progress, CancellationToken ct = default)
     {
         // The five-minute timeout covers both the release listing and the MSI download.
-        using var http = new System.Net.Http.HttpClient { Timeout = TimeSpan.FromMinutes(5) };
+        using var http = new HttpClient { Timeout = TimeSpan.FromMinutes(5) };
         http.DefaultRequestHeaders.UserAgent.ParseAdd("DorvoLor-Windows/" + ApiClient.AppVersion);
 
         string? msiPath = null;
@@ -315,7 +315,6 @@ public static class WireGuard
         // Permissions are set before the key-bearing config is written, so the new file inherits
         // the restricted entries. The text is written as UTF-8 without a byte order mark.
         await SecureDataDirAsync().ConfigureAwait(false);
-        // Written without a BOM.
         await File.WriteAllTextAsync(ConfPath, configText, new UTF8Encoding(false), ct).ConfigureAwait(false);
 
         // Registers and starts the tunnel service from the config file.
